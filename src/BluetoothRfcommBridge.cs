@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Threading.Tasks;
 using System.Text;
 using Windows.Devices.Bluetooth.Rfcomm;
@@ -15,6 +16,7 @@ namespace DeviceControlWindows
         private StreamSocketListener listener;
         private Func<string, string> commandHandler;
         private int running;
+        private event Action closeConnections;
 
         internal async Task StartAsync(Func<string, string> handler)
         {
@@ -30,6 +32,8 @@ namespace DeviceControlWindows
                 // Connections must be encrypted and authenticated, or they are not accepted.
                 await listener.BindServiceNameAsync(provider.ServiceId.AsString(), SocketProtectionLevel.BluetoothEncryptionWithAuthentication).AsTask();
                 provider.StartAdvertising(listener, false);
+                // A Dispose during the awaits found nothing yet to release.
+                if (System.Threading.Interlocked.CompareExchange(ref running, 1, 0) == 0) Dispose();
             }
             catch
             {
@@ -50,7 +54,8 @@ namespace DeviceControlWindows
                 // Partial lets LoadAsync finish as soon as any byte arrives instead of waiting for
                 // a full buffer.
                 reader.InputStreamOptions = InputStreamOptions.Partial;
-                var sb = new StringBuilder();
+                closeConnections += socket.Dispose;
+                var sb = new List<byte>();
                 // This handler is async void, so an exception here could not reach any caller; a
                 // failed read or write just ends this connection.
                 try
@@ -61,12 +66,12 @@ namespace DeviceControlWindows
                         uint n = await reader.LoadAsync(1).AsTask();
                         // Zero bytes means the peer closed the stream.
                         if (n == 0) break;
-                        char c = (char)reader.ReadByte();
+                        byte c = reader.ReadByte();
                         if (c == '\n')
                         {
                             // Trim also drops a trailing '\r', so CRLF line endings work; blank
                             // lines get no reply.
-                            var line = sb.ToString().Trim();
+                            var line = Encoding.UTF8.GetString(sb.ToArray()).Trim();
                             sb.Clear();
                             if (line.Length == 0) continue;
                             // The handler is null after Dispose.
@@ -74,9 +79,9 @@ namespace DeviceControlWindows
                             writer.WriteString(resp + "\n");
                             await writer.StoreAsync().AsTask();
                         }
-                        else if (sb.Length < 4096)
+                        else if (sb.Count < 4096)
                         {
-                            sb.Append(c);
+                            sb.Add(c);
                         }
                         else
                         {
@@ -87,6 +92,7 @@ namespace DeviceControlWindows
                     }
                 }
                 catch { }
+                closeConnections -= socket.Dispose;
             }
         }
 
@@ -96,6 +102,7 @@ namespace DeviceControlWindows
             if (System.Threading.Interlocked.Exchange(ref running, 0) == 0) return;
             try { if (provider != null) provider.StopAdvertising(); } catch { }
             try { if (listener != null) listener.Dispose(); } catch { }
+            try { if (closeConnections != null) closeConnections(); } catch { }
             provider = null;
             listener = null;
             commandHandler = null;

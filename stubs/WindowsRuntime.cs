@@ -1,5 +1,4 @@
-// Stand-in for the Windows-only Runtime Bluetooth types: the RFCOMM service is a TCP listener on
-// 127.0.0.1 at the port in RFCOMM_STUB_PORT (default 47291); advertising needs a radio, so does nothing.
+// Stand-in for the Windows Runtime Bluetooth types: a TCP listener on 127.0.0.1 (README); advertising does nothing.
 using System;
 using System.IO;
 using System.Net;
@@ -91,7 +90,6 @@ namespace Windows.Storage.Streams
         internal InputStreamOptions InputStreamOptions;
         internal DataReader(Stream stream) { this.stream = stream; }
 
-        // Partial: a byte as soon as one arrives; 0 when the peer closed.
         internal async Task<uint> LoadAsync(uint count) { return (uint)await stream.ReadAsync(buffer, 0, 1); }
         internal byte ReadByte() { return buffer[0]; }
         public void Dispose() { }
@@ -100,16 +98,9 @@ namespace Windows.Storage.Streams
     internal sealed class DataWriter : IDisposable
     {
         private readonly Stream stream;
-        private readonly StringBuilder pending = new StringBuilder();
         internal DataWriter(Stream stream) { this.stream = stream; }
-        internal void WriteString(string value) { pending.Append(value); }
-
-        internal Task StoreAsync()
-        {
-            var bytes = Encoding.UTF8.GetBytes(pending.ToString());
-            pending.Clear();
-            return stream.WriteAsync(bytes, 0, bytes.Length);
-        }
+        internal void WriteString(string value) { var bytes = Encoding.UTF8.GetBytes(value); stream.Write(bytes, 0, bytes.Length); }
+        internal Task StoreAsync() { return Task.FromResult(0); }
 
         public void Dispose() { }
     }

@@ -22,7 +22,7 @@ namespace DeviceControlWindows.Tests
         }
 
         [Fact]
-        public async Task EachLineGetsOneReplyAndAfterDisposeHandlerUnavailable()
+        public async Task EachLineGetsOneReplyAndDisposeClosesTheConnection()
         {
             var bridge = new BluetoothRfcommBridge();
             await bridge.StartAsync(line => "got " + line);
@@ -33,8 +33,6 @@ namespace DeviceControlWindows.Tests
             Assert.Equal("{\"ok\":false,\"error\":\"command-too-large\"}", replies.ReadLine());
             Thread.Sleep(200); // the bridge takes "d"
             bridge.Dispose();
-            device.Write("\n");
-            Assert.Equal("{\"ok\":false,\"error\":\"handler-unavailable\"}", replies.ReadLine());
             Assert.Null(replies.ReadLine());
         }
 
