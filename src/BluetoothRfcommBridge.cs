@@ -55,7 +55,7 @@ namespace DeviceControlWindows
                 // a full buffer.
                 reader.InputStreamOptions = InputStreamOptions.Partial;
                 closeConnections += socket.Dispose;
-                var sb = new List<byte>();
+                var bytes = new List<byte>();
                 // This handler is async void, so an exception here could not reach any caller; a
                 // failed read or write just ends this connection.
                 try
@@ -71,21 +71,21 @@ namespace DeviceControlWindows
                         {
                             // Trim also drops a trailing '\r', so CRLF line endings work; blank
                             // lines get no reply.
-                            var line = Encoding.UTF8.GetString(sb.ToArray()).Trim();
-                            sb.Clear();
+                            var line = Encoding.UTF8.GetString(bytes.ToArray()).Trim();
+                            bytes.Clear();
                             if (line.Length == 0) continue;
                             // The handler is null after Dispose.
                             string resp = commandHandler != null ? commandHandler(line) : "{\"ok\":false,\"error\":\"handler-unavailable\"}";
                             writer.WriteString(resp + "\n");
                             await writer.StoreAsync().AsTask();
                         }
-                        else if (sb.Count < 4096)
+                        else if (bytes.Count < 4096)
                         {
-                            sb.Add(c);
+                            bytes.Add(c);
                         }
                         else
                         {
-                            sb.Clear();
+                            bytes.Clear();
                             writer.WriteString("{\"ok\":false,\"error\":\"command-too-large\"}\n");
                             await writer.StoreAsync().AsTask();
                         }
